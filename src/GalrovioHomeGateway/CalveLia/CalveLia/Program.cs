@@ -1,0 +1,11 @@
+namespace CalveLia;
+
+public enum GatewayHelperCommand
+{
+    Capability,
+    Status,
+    Configure,
+    Start,
+    Stop,
+    Health
+}
