@@ -107,11 +107,12 @@ internal sealed class GatewayTetheringController
         try
         {
             // The Galrovio tunnel's connection profile, found the way MainPage finds it.
+            NetworkInterface[] networkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
             var candidates = NetworkInformation.GetConnectionProfiles()
                 .Select(profile =>
                 {
                     Guid adapterId = profile.NetworkAdapter.NetworkAdapterId;
-                    NetworkInterface? networkInterface = NetworkInterface.GetAllNetworkInterfaces()
+                    NetworkInterface? networkInterface = networkInterfaces
                         .FirstOrDefault(candidateInterface =>
                             Guid.TryParse(candidateInterface.Id.Trim('{', '}'), out Guid interfaceId) &&
                             interfaceId == adapterId);
