@@ -72,8 +72,8 @@ internal sealed class GatewayHelperPipeServer
             1,
             PipeTransmissionMode.Byte,
             PipeOptions.Asynchronous | PipeOptions.WriteThrough,
-            4096,
-            4096,
+            GatewayHelperProtocol.MaxPayloadBytes,
+            GatewayHelperProtocol.MaxPayloadBytes,
             security,
             HandleInheritability.None);
     }
@@ -185,21 +185,21 @@ internal sealed class GatewayHelperPipeServer
             case GatewayHelperCommand.Configure:
                 return IsInteractiveUser(pipe)
                     ? await controller.ConfigureAsync(request, cancellationToken).ConfigureAwait(false)
-                    : new GatewayHelperResponse(1, request.RequestId, false, GatewayHelperState.Error, GatewayHelperReason.InteractiveUserRequired);
+                    : new GatewayHelperResponse(GatewayHelperProtocol.Version, request.RequestId, false, GatewayHelperState.Error, GatewayHelperReason.InteractiveUserRequired);
             case GatewayHelperCommand.Start:
                 return IsLocalSystem(pipe)
                     ? await controller.StartAsync(request, cancellationToken).ConfigureAwait(false)
-                    : new GatewayHelperResponse(1, request.RequestId, false, GatewayHelperState.Error, GatewayHelperReason.LocalSystemRequired);
+                    : new GatewayHelperResponse(GatewayHelperProtocol.Version, request.RequestId, false, GatewayHelperState.Error, GatewayHelperReason.LocalSystemRequired);
             case GatewayHelperCommand.Stop:
                 return IsLocalSystem(pipe)
                     ? await controller.StopAsync(request.RequestId, cancellationToken).ConfigureAwait(false)
-                    : new GatewayHelperResponse(1, request.RequestId, false, GatewayHelperState.Error, GatewayHelperReason.LocalSystemRequired);
+                    : new GatewayHelperResponse(GatewayHelperProtocol.Version, request.RequestId, false, GatewayHelperState.Error, GatewayHelperReason.LocalSystemRequired);
             case GatewayHelperCommand.Health:
-                return new GatewayHelperResponse(1, request.RequestId, true, GatewayHelperState.Running);
+                return new GatewayHelperResponse(GatewayHelperProtocol.Version, request.RequestId, true, GatewayHelperState.Running);
             case GatewayHelperCommand.Capability:
                 return await controller.CapabilityAsync(request.RequestId, cancellationToken).ConfigureAwait(false);
             default:
-                return new GatewayHelperResponse(1, request.RequestId, false, GatewayHelperState.Error, GatewayHelperReason.InvalidCommand);
+                return new GatewayHelperResponse(GatewayHelperProtocol.Version, request.RequestId, false, GatewayHelperState.Error, GatewayHelperReason.InvalidCommand);
         }
     }
 
