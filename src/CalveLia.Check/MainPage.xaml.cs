@@ -27,7 +27,7 @@ public sealed partial class MainPage : Page
 
         try
         {
-            var candidates = WinNetworkInformation.GetConnectionProfiles()
+            var candidates = NetworkInformation.GetConnectionProfiles()
                 .Select(profile =>
                 {
                     var adapterId = profile.NetworkAdapter.NetworkAdapterId;
@@ -86,14 +86,6 @@ public sealed partial class MainPage : Page
         finally
         {
             CheckButton.IsEnabled = true;
-        }
-    }
-
-    private static class WinNetworkInformation
-    {
-        public static System.Collections.Generic.IReadOnlyList<ConnectionProfile> GetConnectionProfiles()
-        {
-            return NetworkInformation.GetConnectionProfiles();
         }
     }
 }
